@@ -300,7 +300,7 @@ namespace subset_net
             string token = CommandLine["k"];
             if (token != null && token.Length > 0)
             {
-                string[] tokens = token.Split(new char[1] { ':' });
+                string[] tokens = token.Split(new char[2] { ':', ',' });
                 foreach(string t in tokens)
                 {
                     if (t == "All")
