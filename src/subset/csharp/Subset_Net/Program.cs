@@ -731,8 +731,8 @@ namespace subset_net
         {
             if ((fsSelectionFlags != 0xFFFF) && (macStyle != 0xFFFF))
             {
-                if (((macStyle & 0x0001) != 0) && ((fsSelectionFlags & 0x0010) == 0) ||
-                    ((macStyle & 0x0001) == 0) && ((fsSelectionFlags & 0x0010) != 0) ||
+                if (((macStyle & 0x0001) != 0) && ((fsSelectionFlags & 0x0020) == 0) ||
+                    ((macStyle & 0x0001) == 0) && ((fsSelectionFlags & 0x0020) != 0) ||
                     ((macStyle & 0x0002) != 0) && ((fsSelectionFlags & 0x0001) == 0) ||
                     ((macStyle & 0x0002) == 0) && ((fsSelectionFlags & 0x0001) != 0))
                 {
