@@ -1,5 +1,6 @@
 // OTSubset, the replacement for LibFont: table edits, WOFF metadata and private data, and the CSS file.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
@@ -104,12 +105,94 @@ namespace MTILibFont
             return setValue(font, "head", 44, macStyle);
         }
 
-        public LF_ERROR setMetaData(IntPtr font, string path) { return LF_ERROR.LF_ERROR_UNSUPPORTED; }
-        public LF_ERROR setPrivateData(IntPtr font, string path) { return LF_ERROR.LF_ERROR_UNSUPPORTED; }
-        public LF_ERROR clearMetaData(IntPtr font) { return LF_ERROR.LF_ERROR_UNSUPPORTED; }
-        public LF_ERROR clearPrivateData(IntPtr font) { return LF_ERROR.LF_ERROR_UNSUPPORTED; }
-        public LF_ERROR writeMetaDataFile(IntPtr font, string path) { return LF_ERROR.LF_ERROR_UNSUPPORTED; }
-        public LF_ERROR writePrivateDataFile(IntPtr font, string path) { return LF_ERROR.LF_ERROR_UNSUPPORTED; }
-        public LF_ERROR writeCSSFile(IntPtr font, string fontBase, LF_FONT_TYPE[] formats, string svgID, string cssPath) { return LF_ERROR.LF_ERROR_UNSUPPORTED; }
+        private static LF_ERROR readData(string path, ref byte[] data)
+        {
+            try
+            {
+                data = (path == null) ? data : File.ReadAllBytes(path);
+            }
+            catch (Exception)
+            {
+                return LF_ERROR.LF_ERROR_FILE_READ;
+            }
+            return LF_ERROR.LF_ERROR_OK;
+        }
+
+        private static LF_ERROR writeData(string path, byte[] data)
+        {
+            if (data == null)
+            {
+                return LF_ERROR.LF_ERROR_NO_DATA;
+            }
+            try
+            {
+                File.WriteAllBytes(path, data);
+            }
+            catch (Exception)
+            {
+                return LF_ERROR.LF_ERROR_FILE_WRITE;
+            }
+            return LF_ERROR.LF_ERROR_OK;
+        }
+
+        public LF_ERROR setMetaData(IntPtr font, string path)
+        {
+            return readData(path, ref getFont(font).metaData);
+        }
+
+        public LF_ERROR setPrivateData(IntPtr font, string path)
+        {
+            return readData(path, ref getFont(font).privateData);
+        }
+
+        public LF_ERROR clearMetaData(IntPtr font)
+        {
+            getFont(font).metaData = null;
+            return LF_ERROR.LF_ERROR_OK;
+        }
+
+        public LF_ERROR clearPrivateData(IntPtr font)
+        {
+            getFont(font).privateData = null;
+            return LF_ERROR.LF_ERROR_OK;
+        }
+
+        public LF_ERROR writeMetaDataFile(IntPtr font, string path)
+        {
+            return writeData(path, getFont(font).metaData);
+        }
+
+        public LF_ERROR writePrivateDataFile(IntPtr font, string path)
+        {
+            return writeData(path, getFont(font).privateData);
+        }
+
+        // one @font-face with a src for each format, in the order given
+        public LF_ERROR writeCSSFile(IntPtr font, string fontBase, LF_FONT_TYPE[] formats, string svgID, string cssPath)
+        {
+            LF_FONT lfFont = getFont(font);
+            StringBuilder css = new StringBuilder("@font-face {\n    font-family: '" + getName(lfFont.tables, 1) + "';\n");
+            List<string> sources = new List<string>();
+            foreach (LF_FONT_TYPE type in formats)
+            {
+                string url = "url('" + fontBase + getExtension(type);
+                switch (type)
+                {
+                    case LF_FONT_TYPE.SFNT: sources.Add(url + "') format('truetype')"); break;
+                    case LF_FONT_TYPE.OTF: sources.Add(url + "') format('opentype')"); break;
+                    case LF_FONT_TYPE.WOFF: sources.Add(url + "') format('woff')"); break;
+                    case LF_FONT_TYPE.WOFF2: sources.Add(url + "') format('woff2')"); break;
+                    case LF_FONT_TYPE.SVG: sources.Add(url + "#" + (svgID ?? getName(lfFont.tables, 6)) + "') format('svg')"); break;
+                    case LF_FONT_TYPE.EOT:
+                        css.Append("    src: " + url + "');\n");
+                        sources.Add(url + "?#iefix') format('embedded-opentype')");
+                        break;
+                }
+            }
+            css.Append("    src: " + string.Join(",\n         ", sources) + ";\n");
+            css.Append("    font-weight: " + u16(lfFont.tables["OS/2"], 4) + ";\n");
+            css.Append("    font-style: " + (((u16(lfFont.tables["OS/2"], 62) & 1) != 0) ? "italic" : "normal") + ";\n}\n");
+            return writeData(cssPath, Encoding.UTF8.GetBytes(css.ToString()));
+        }
     }
 }

@@ -337,11 +337,17 @@ namespace MTILibFont
         {
             bool cff = (type == LF_FONT_TYPE.OTF) ||
                 ((type != LF_FONT_TYPE.SFNT) && (wparams.forceCFF || (!wparams.forceTTF && isCFF(lfFont.tables))));
-            if ((type != LF_FONT_TYPE.SFNT) && (type != LF_FONT_TYPE.OTF) || (cff != isCFF(lfFont.tables)))
+            if ((type == LF_FONT_TYPE.SVG) || (cff != isCFF(lfFont.tables)))
             {
                 return LF_ERROR.LF_ERROR_UNSUPPORTED;
             }
             bytes = writeSfnt(lfFont.tables);
+            switch (type)
+            {
+                case LF_FONT_TYPE.WOFF: bytes = writeWoff(lfFont, bytes, wparams); break;
+                case LF_FONT_TYPE.WOFF2: bytes = writeWoff2(lfFont, bytes, wparams); break;
+                case LF_FONT_TYPE.EOT: bytes = writeEot(bytes); break;
+            }
             return LF_ERROR.LF_ERROR_OK;
         }
 
