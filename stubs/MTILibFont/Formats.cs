@@ -3,6 +3,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Globalization;
+using System.Security;
 using System.Text;
 
 namespace MTILibFont
@@ -153,6 +155,43 @@ namespace MTILibFont
             byte[] eot = stream.ToArray();
             BitConverter.TryWriteBytes(new Span<byte>(eot, 0, 4), eot.Length);
             return eot;
+        }
+
+        // an SVG font: one glyph for each mapped code point, paths in font units
+        private static byte[] writeSvg(LF_FONT lfFont, LF_WRITE_PARAMS wparams)
+        {
+            LF_GLYPHS glyphs = HarfBuzz.readGlyphs(lfFont.tables);
+            StringBuilder svg = new StringBuilder("<?xml version=\"1.0\" standalone=\"no\"?>\n<svg xmlns=\"http://www.w3.org/2000/svg\">\n<defs>\n");
+            svg.AppendFormat("<font id=\"{0}\" horiz-adv-x=\"{1}\">\n", SecurityElement.Escape(wparams.svgFontID ?? getName(lfFont.tables, 6)), glyphs.advances[0]);
+            svg.AppendFormat("<font-face font-family=\"{0}\" units-per-em=\"{1}\" ascent=\"{2}\" descent=\"{3}\"/>\n",
+                SecurityElement.Escape(getName(lfFont.tables, 1)), u16(lfFont.tables["head"], 18),
+                (Int16)u16(lfFont.tables["hhea"], 4), (Int16)u16(lfFont.tables["hhea"], 6));
+            svg.AppendFormat("<missing-glyph horiz-adv-x=\"{0}\" d=\"{1}\"/>\n", glyphs.advances[0], svgPath(glyphs.outlines[0]));
+            foreach (KeyValuePair<int, int> map in glyphs.cmap)
+            {
+                svg.AppendFormat("<glyph unicode=\"{0}\" horiz-adv-x=\"{1}\" d=\"{2}\"/>\n",
+                    SecurityElement.Escape(char.ConvertFromUtf32(map.Key)), glyphs.advances[map.Value], svgPath(glyphs.outlines[map.Value]));
+            }
+            svg.Append("</font>\n</defs>\n</svg>\n");
+            return Encoding.UTF8.GetBytes(svg.ToString());
+        }
+
+        private static string svgPath(List<List<float[]>> outline)
+        {
+            StringBuilder path = new StringBuilder();
+            foreach (List<float[]> contour in outline)
+            {
+                for (int i = 0; i < contour.Count; i++)
+                {
+                    path.Append((i == 0) ? "M" : "  L Q C"[contour[i].Length]);
+                    foreach (float value in contour[i])
+                    {
+                        path.Append(value.ToString(CultureInfo.InvariantCulture) + " ");
+                    }
+                }
+                path.Append("Z ");
+            }
+            return path.ToString().TrimEnd();
         }
 
         // a name from the name table: Unicode records first, else Macintosh Roman ones

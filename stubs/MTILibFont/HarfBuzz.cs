@@ -43,6 +43,27 @@ namespace MTILibFont
         [DllImport(LIB)] private static extern void hb_set_clear(IntPtr set);
         [DllImport(LIB)] private static extern void hb_set_invert(IntPtr set);
 
+        [DllImport(LIB)] private static extern IntPtr hb_font_create(IntPtr face);
+        [DllImport(LIB)] private static extern void hb_font_destroy(IntPtr font);
+        [DllImport(LIB)] private static extern int hb_font_get_glyph_h_advance(IntPtr font, uint glyph);
+        [DllImport(LIB)] private static extern int hb_font_get_glyph_name(IntPtr font, uint glyph, byte[] name, uint size);
+        [DllImport(LIB)] private static extern int hb_font_get_nominal_glyph(IntPtr font, uint unicode, out uint glyph);
+        [DllImport(LIB)] private static extern void hb_font_draw_glyph(IntPtr font, uint glyph, IntPtr funcs, IntPtr data);
+        [DllImport(LIB)] private static extern IntPtr hb_draw_funcs_create();
+        [DllImport(LIB)] private static extern void hb_draw_funcs_destroy(IntPtr funcs);
+        [DllImport(LIB)] private static extern unsafe void hb_draw_funcs_set_move_to_func(IntPtr funcs,
+            delegate* unmanaged<IntPtr, IntPtr, IntPtr, float, float, IntPtr, void> func, IntPtr userData, IntPtr destroy);
+        [DllImport(LIB)] private static extern unsafe void hb_draw_funcs_set_line_to_func(IntPtr funcs,
+            delegate* unmanaged<IntPtr, IntPtr, IntPtr, float, float, IntPtr, void> func, IntPtr userData, IntPtr destroy);
+        [DllImport(LIB)] private static extern unsafe void hb_draw_funcs_set_quadratic_to_func(IntPtr funcs,
+            delegate* unmanaged<IntPtr, IntPtr, IntPtr, float, float, float, float, IntPtr, void> func, IntPtr userData, IntPtr destroy);
+        [DllImport(LIB)] private static extern unsafe void hb_draw_funcs_set_cubic_to_func(IntPtr funcs,
+            delegate* unmanaged<IntPtr, IntPtr, IntPtr, float, float, float, float, float, float, IntPtr, void> func, IntPtr userData, IntPtr destroy);
+        [DllImport(LIB)] private static extern IntPtr hb_set_create();
+        [DllImport(LIB)] private static extern void hb_set_destroy(IntPtr set);
+        [DllImport(LIB)] private static extern int hb_set_next(IntPtr set, ref uint codePoint);
+        [DllImport(LIB)] private static extern void hb_face_collect_unicodes(IntPtr face, IntPtr set);
+
         internal static IntPtr createFace(SortedDictionary<string, byte[]> tables)
         {
             byte[] sfnt = OTSubset.writeSfnt(tables);
@@ -178,5 +199,92 @@ namespace MTILibFont
             }
             return result;
         }
+
+        // the outlines (contours of segments: a move point {x, y}, then lines {x, y}, quadratics {cx, cy, x, y}
+        // and cubics {c1x, c1y, c2x, c2y, x, y} in font units), advances, names and cmap of every glyph
+        internal static unsafe LF_GLYPHS readGlyphs(SortedDictionary<string, byte[]> tables)
+        {
+            IntPtr face = createFace(tables);
+            IntPtr font = hb_font_create(face);
+            IntPtr funcs = hb_draw_funcs_create();
+            hb_draw_funcs_set_move_to_func(funcs, &moveTo, IntPtr.Zero, IntPtr.Zero);
+            hb_draw_funcs_set_line_to_func(funcs, &lineTo, IntPtr.Zero, IntPtr.Zero);
+            hb_draw_funcs_set_quadratic_to_func(funcs, &quadraticTo, IntPtr.Zero, IntPtr.Zero);
+            hb_draw_funcs_set_cubic_to_func(funcs, &cubicTo, IntPtr.Zero, IntPtr.Zero);
+
+            int count = (int)hb_face_get_glyph_count(face);
+            LF_GLYPHS glyphs = new LF_GLYPHS();
+            glyphs.outlines = new List<List<float[]>>[count];
+            glyphs.advances = new int[count];
+            glyphs.names = new string[count];
+            byte[] name = new byte[256];
+            for (uint gid = 0; gid < count; gid++)
+            {
+                glyphs.outlines[gid] = new List<List<float[]>>();
+                GCHandle outline = GCHandle.Alloc(glyphs.outlines[gid]);
+                hb_font_draw_glyph(font, gid, funcs, GCHandle.ToIntPtr(outline));
+                outline.Free();
+                glyphs.advances[gid] = hb_font_get_glyph_h_advance(font, gid);
+                Array.Clear(name);
+                glyphs.names[gid] = (hb_font_get_glyph_name(font, gid, name, (uint)name.Length) != 0) ?
+                    System.Text.Encoding.ASCII.GetString(name, 0, Array.IndexOf(name, (byte)0)) : "glyph" + gid;
+            }
+
+            IntPtr unicodes = hb_set_create();
+            hb_face_collect_unicodes(face, unicodes);
+            uint codePoint = uint.MaxValue;
+            while (hb_set_next(unicodes, ref codePoint) != 0)
+            {
+                uint glyph;
+                hb_font_get_nominal_glyph(font, codePoint, out glyph);
+                glyphs.cmap[(int)codePoint] = (int)glyph;
+            }
+            hb_set_destroy(unicodes);
+            hb_draw_funcs_destroy(funcs);
+            hb_font_destroy(font);
+            hb_face_destroy(face);
+            return glyphs;
+        }
+
+        private static void addSegment(IntPtr data, params float[] segment)
+        {
+            List<List<float[]>> outline = (List<List<float[]>>)GCHandle.FromIntPtr(data).Target;
+            outline[outline.Count - 1].Add(segment);
+        }
+
+        [UnmanagedCallersOnly]
+        private static void moveTo(IntPtr funcs, IntPtr data, IntPtr state, float x, float y, IntPtr userData)
+        {
+            ((List<List<float[]>>)GCHandle.FromIntPtr(data).Target).Add(new List<float[]>());
+            addSegment(data, x, y);
+        }
+
+        [UnmanagedCallersOnly]
+        private static void lineTo(IntPtr funcs, IntPtr data, IntPtr state, float x, float y, IntPtr userData)
+        {
+            addSegment(data, x, y);
+        }
+
+        [UnmanagedCallersOnly]
+        private static void quadraticTo(IntPtr funcs, IntPtr data, IntPtr state, float cx, float cy, float x, float y, IntPtr userData)
+        {
+            addSegment(data, cx, cy, x, y);
+        }
+
+        [UnmanagedCallersOnly]
+        private static void cubicTo(IntPtr funcs, IntPtr data, IntPtr state, float c1x, float c1y, float c2x, float c2y,
+            float x, float y, IntPtr userData)
+        {
+            addSegment(data, c1x, c1y, c2x, c2y, x, y);
+        }
+    }
+
+    // the glyphs of a font as HarfBuzz reads them
+    internal class LF_GLYPHS
+    {
+        public List<List<float[]>>[] outlines;
+        public int[] advances;
+        public string[] names;
+        public SortedDictionary<int, int> cmap = new SortedDictionary<int, int>();
     }
 }

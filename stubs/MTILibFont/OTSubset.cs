@@ -337,7 +337,12 @@ namespace MTILibFont
         {
             bool cff = (type == LF_FONT_TYPE.OTF) ||
                 ((type != LF_FONT_TYPE.SFNT) && (wparams.forceCFF || (!wparams.forceTTF && isCFF(lfFont.tables))));
-            if ((type == LF_FONT_TYPE.SVG) || (cff != isCFF(lfFont.tables)))
+            if (type == LF_FONT_TYPE.SVG)
+            {
+                bytes = writeSvg(lfFont, wparams);
+                return LF_ERROR.LF_ERROR_OK;
+            }
+            if (cff != isCFF(lfFont.tables))
             {
                 return LF_ERROR.LF_ERROR_UNSUPPORTED;
             }

@@ -123,6 +123,7 @@ namespace Subset.Tests
         [InlineData("-woff", "a.woff")]
         [InlineData("-woff2", "a.woff2")]
         [InlineData("-eot", "a.eot")]
+        [InlineData("-svg", "a.svg")]
         public void MemoryAndBase64GiveTheSameBytes(string option, string name)
         {
             string folder = subset("-i", DejaVu, "-o", "out/a", "-g", "Hello", option, "-b64");
