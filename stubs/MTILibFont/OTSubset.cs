@@ -342,11 +342,18 @@ namespace MTILibFont
                 bytes = writeSvg(lfFont, wparams);
                 return LF_ERROR.LF_ERROR_OK;
             }
-            if (cff != isCFF(lfFont.tables))
+            SortedDictionary<string, byte[]> tables = new SortedDictionary<string, byte[]>(lfFont.tables, StringComparer.Ordinal);
+            LF_GLYPHS glyphs = ((cff != isCFF(tables)) || (wparams.postTableVersion == 0x00020000)) ? HarfBuzz.readGlyphs(tables) : null;
+            if (cff && !isCFF(tables))
             {
-                return LF_ERROR.LF_ERROR_UNSUPPORTED;
+                convertToCFF(tables, glyphs);
             }
-            bytes = writeSfnt(lfFont.tables);
+            else if (!cff && isCFF(tables))
+            {
+                convertToTrueType(tables, glyphs, wparams.quadFitTolerance);
+            }
+            setPostVersion(tables, wparams.postTableVersion, glyphs);
+            bytes = writeSfnt(tables);
             switch (type)
             {
                 case LF_FONT_TYPE.WOFF: bytes = writeWoff(lfFont, bytes, wparams); break;

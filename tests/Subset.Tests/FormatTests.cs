@@ -17,7 +17,7 @@ namespace Subset.Tests
         }
 
         // the WOFF's tables, inflated, and how many were stored compressed
-        private static Dictionary<string, byte[]> woffTables(byte[] woff, out int compressed)
+        internal static Dictionary<string, byte[]> woffTables(byte[] woff, out int compressed)
         {
             Dictionary<string, byte[]> tables = new Dictionary<string, byte[]>();
             compressed = 0;
