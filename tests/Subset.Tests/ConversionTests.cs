@@ -24,7 +24,7 @@ namespace Subset.Tests
         [Fact]
         public void TrueTypeBecomesCff()
         {
-            string folder = subset("-i", DejaVu, "-o", "out/a", "-g", "Hello", "-otf", "-ttf");
+            string folder = hello(DejaVu, "-otf", "-ttf");
             byte[] otf = File.ReadAllBytes(Path.Combine(folder, "out/a.otf"));
             Dictionary<string, byte[]> font = tables(otf);
             Assert.Equal(0x4F54544F, u32(otf, 0));
@@ -43,17 +43,17 @@ namespace Subset.Tests
         [Fact]
         public void CffBecomesTrueTypeWithinTheTolerance()
         {
-            string folder = subset("-i", FreeSans, "-o", "out/b", "-g", "Hello", "-otf", "-ttf");
-            Dictionary<string, byte[]> font = tables(Path.Combine(folder, "out/b.ttf"));
+            string folder = hello(FreeSans, "-otf", "-ttf");
+            Dictionary<string, byte[]> font = tables(Path.Combine(folder, "out/a.ttf"));
             Assert.Contains("glyf", font.Keys);
             Assert.DoesNotContain("CFF ", font.Keys);
             Assert.Equal(0x00010000, u32(font["maxp"], 0));
             Assert.Equal("Helo", cmap(font));
-            Assert.Equal(tables(Path.Combine(folder, "out/b.otf"))["hmtx"], font["hmtx"]);
+            Assert.Equal(tables(Path.Combine(folder, "out/a.otf"))["hmtx"], font["hmtx"]);
             string commands;
-            Assert.Empty(svgEndPoints(FreeSans, 'e', out commands).Except(svgEndPoints(Path.Combine(folder, "out/b.ttf"), 'e', out commands)));
+            Assert.Empty(svgEndPoints(FreeSans, 'e', out commands).Except(svgEndPoints(Path.Combine(folder, "out/a.ttf"), 'e', out commands)));
             Assert.DoesNotContain('C', commands);
-            Dictionary<string, byte[]> coarse = tables(Path.Combine(subset("-i", FreeSans, "-o", "out/b", "-g", "Hello", "-ttf", "-tol", "5"), "out/b.ttf"));
+            Dictionary<string, byte[]> coarse = helloTables(".ttf", FreeSans, "-ttf", "-tol", "5");
             Assert.True(u16(coarse["maxp"], 6) < u16(font["maxp"], 6));
         }
 
@@ -61,8 +61,8 @@ namespace Subset.Tests
         public void SfntFlavourCanBeForcedForWebFormats()
         {
             int compressed;
-            Assert.Contains("CFF ", FormatTests.woffTables(File.ReadAllBytes(Path.Combine(subset("-i", DejaVu, "-o", "out/a", "-g", "Hello", "-woff", "-sfnt_cff"), "out/a.woff")), out compressed).Keys);
-            byte[] woff2 = File.ReadAllBytes(Path.Combine(subset("-i", FreeSans, "-o", "out/b", "-g", "Hello", "-woff2", "-sfnt_ttf"), "out/b.woff2"));
+            Assert.Contains("CFF ", FormatTests.woffTables(File.ReadAllBytes(Path.Combine(hello(DejaVu, "-woff", "-sfnt_cff"), "out/a.woff")), out compressed).Keys);
+            byte[] woff2 = File.ReadAllBytes(Path.Combine(hello(FreeSans, "-woff2", "-sfnt_ttf"), "out/a.woff2"));
             Assert.Contains("glyf", Encoding.ASCII.GetString(woff2, 0, 150));
         }
 
@@ -73,31 +73,20 @@ namespace Subset.Tests
         [InlineData(FreeSans, "-web", ".otf .woff .woff2 .eot .svg")]
         public void AllAndWebWriteEachFormat(string input, string option, string extensions)
         {
-            string folder = subset("-i", input, "-o", "out/a", "-g", "Hello", option);
+            string folder = hello(input, option);
             Assert.Equal(extensions.Split(' ').OrderBy(e => e), Directory.GetFiles(Path.Combine(folder, "out")).Select(Path.GetExtension).OrderBy(e => e));
         }
 
         [Fact]
         public void PostVersionIsWrittenAsAsked()
         {
-            byte[] post = tables(Path.Combine(subset("-i", DejaVu, "-o", "out/a", "-g", "Hello", "-post", "2"), "out/a.ttf"))["post"];
+            byte[] post = helloTables(".ttf", DejaVu, "-post", "2")["post"];
             Assert.Equal(0x00020000, u32(post, 0));
             Assert.Equal(new int[] { 0, 43, 72, 79, 82 }, Enumerable.Range(0, 5).Select(gid => u16(post, 34 + 2 * gid))); // standard names H, e, l, o
-            post = tables(Path.Combine(subset("-i", FreeSans, "-o", "out/b", "-g", "Hello", "-ttf", "-post", "2"), "out/b.ttf"))["post"];
+            post = helloTables(".ttf", FreeSans, "-ttf", "-post", "2")["post"];
             Assert.Contains("\u0001H\u0001e\u0001l\u0001o\u0004sc.e", Encoding.ASCII.GetString(post));
-            Assert.Equal(0x00030000, u32(tables(Path.Combine(subset("-i", DejaVu, "-o", "out/a", "-g", "Hello"), "out/a.ttf"))["post"], 0));
-            Assert.Equal(0x00030000, u32(tables(Path.Combine(subset("-i", FreeSans, "-o", "out/a", "-g", "Hello", "-post", "0"), "out/a.otf"))["post"], 0));
-        }
-
-        [Theory]
-        [InlineData("Fit tolerance is outside allowed range.", "-tol", "20")]
-        [InlineData("Error: When using -sfnt_cff either woff, woff2, or eot must be one of the output types.", "-ttf", "-sfnt_cff")]
-        [InlineData("Invalid post table version.", "-post", "4")]
-        public void InvalidConversionsAreRefused(string message, params string[] args)
-        {
-            string output;
-            Assert.NotEqual(0, run(newFolder(), out output, new string[] { "-i", DejaVu, "-o", "out/a", "-g", "Hello" }.Concat(args).ToArray()));
-            Assert.Contains(message, output);
+            Assert.Equal(0x00030000, u32(helloTables(".ttf", DejaVu)["post"], 0));
+            Assert.Equal(0x00030000, u32(helloTables(".otf", FreeSans, "-post", "0")["post"], 0));
         }
     }
 }

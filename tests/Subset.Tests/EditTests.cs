@@ -9,9 +9,9 @@ namespace Subset.Tests
 {
     public class EditTests
     {
-        private static Dictionary<string, byte[]> dejaVuHello(params string[] args)
+        private static Dictionary<string, byte[]> dejaVuHello(params string[] options)
         {
-            return tables(Path.Combine(subset(new string[] { "-i", DejaVu, "-o", "out/a", "-g", "Hello" }.Concat(args).ToArray()), "out/a.ttf"));
+            return helloTables(".ttf", DejaVu, options);
         }
 
         [Fact]
@@ -30,7 +30,7 @@ namespace Subset.Tests
                     Assert.Equal(0, u16(font["glyf"], (int)start + 10 + 2 * contours));
                 }
             }
-            Assert.Contains("CFF ", tables(Path.Combine(subset("-i", FreeSans, "-o", "out/b", "-g", "Hello", "-nohint"), "out/b.otf")).Keys);
+            Assert.Contains("CFF ", helloTables(".otf", FreeSans, "-nohint").Keys);
         }
 
         [Fact]
@@ -67,18 +67,6 @@ namespace Subset.Tests
         public void ValuesAreSetInTheTables(string option, string value, string table, int offset, int expected)
         {
             Assert.Equal(expected, u16(dejaVuHello(option, value, "-macstyle", "3")[table], offset));
-        }
-
-        [Theory]
-        [InlineData("Inconsistent macStyle and fsSelection bits have been specified!", "-macstyle", "1", "-fsselection", "0")]
-        [InlineData("Inconsistent macStyle and fsSelection bits have been specified!", "-macstyle", "1", "-fsselection", "16")]
-        [InlineData("Invalid fsType.", "-fstype", "1000")]
-        [InlineData("Invalid usWeightClass.", "-usweightclass", "0")]
-        public void InvalidValuesAreRefused(string message, params string[] args)
-        {
-            string output;
-            Assert.NotEqual(0, run(newFolder(), out output, new string[] { "-i", DejaVu, "-o", "out/a", "-g", "Hello" }.Concat(args).ToArray()));
-            Assert.Contains(message, output);
         }
     }
 }

@@ -40,7 +40,7 @@ namespace Subset.Tests
         [Fact]
         public void WoffHoldsTheFontsTablesCompressedAsAsked()
         {
-            string folder = subset("-i", DejaVu, "-o", "out/a", "-g", "Hello", "-ttf", "-woff");
+            string folder = hello(DejaVu, "-ttf", "-woff");
             byte[] woff = output(folder, "a.woff");
             Assert.Equal(0x774F4646, u32(woff, 0));
             Assert.Equal(0x00010000, u32(woff, 4));
@@ -49,16 +49,16 @@ namespace Subset.Tests
             Assert.True(compressed > 0);
             foreach (string option in new string[] { "-woffcomp 0", "-woffminsize 100000" })
             {
-                woffTables(output(subset(("-i " + DejaVu + " -o out/a -g Hello -woff " + option).Split(' ')), "a.woff"), out compressed);
+                woffTables(output(hello(DejaVu, ("-woff " + option).Split(' ')), "a.woff"), out compressed);
                 Assert.Equal(0, compressed);
             }
-            Assert.Equal(0x4F54544F, u32(output(subset("-i", FreeSans, "-o", "out/b", "-g", "Hello", "-woff"), "b.woff"), 4));
+            Assert.Equal(0x4F54544F, u32(output(hello(FreeSans, "-woff"), "a.woff"), 4));
         }
 
         [Fact]
         public void Woff2DecodesToTheFontsTables()
         {
-            string folder = subset("-i", DejaVu, "-o", "out/a", "-g", "Hello", "-ttf", "-woff2", "-woff2comp", "1");
+            string folder = hello(DejaVu, "-ttf", "-woff2", "-woff2comp", "1");
             byte[] woff2 = output(folder, "a.woff2");
             Assert.Equal(0x774F4632, u32(woff2, 0));
             MemoryStream tables = new MemoryStream();
@@ -72,13 +72,13 @@ namespace Subset.Tests
             }
             new BrotliStream(new MemoryStream(woff2, directory, (int)u32(woff2, 20)), CompressionMode.Decompress).CopyTo(tables);
             Assert.Equal(Helpers.tables(output(folder, "a.ttf")).OrderBy(t => t.Key, StringComparer.Ordinal).SelectMany(t => t.Value), tables.ToArray());
-            Assert.True(output(subset("-i", DejaVu, "-o", "out/a", "-g", "Hello", "-woff2", "-woff2comp", "11"), "a.woff2").Length < woff2.Length);
+            Assert.True(output(hello(DejaVu, "-woff2", "-woff2comp", "11"), "a.woff2").Length < woff2.Length);
         }
 
         [Fact]
         public void EotEmbedsTheFont()
         {
-            string folder = subset("-i", DejaVu, "-o", "out/a", "-g", "Hello", "-ttf", "-eot");
+            string folder = hello(DejaVu, "-ttf", "-eot");
             byte[] eot = output(folder, "a.eot");
             byte[] ttf = output(folder, "a.ttf");
             Assert.Equal(eot.Length, BitConverter.ToInt32(eot, 0));
@@ -110,26 +110,27 @@ namespace Subset.Tests
         [Fact]
         public void CssNamesEachFormat()
         {
-            string folder = subset("-i", DejaVu, "-o", "out/a", "-g", "Hello", "-ttf", "-eot", "-woff", "-woff2", "-c", "a.css");
+            string folder = hello(DejaVu, "-ttf", "-eot", "-woff", "-woff2", "-c", "a.css");
             Assert.Equal("@font-face {\n    font-family: 'DejaVu Sans';\n    src: url('a.eot');\n" +
                 "    src: url('a.ttf') format('truetype'),\n         url('a.eot?#iefix') format('embedded-opentype'),\n" +
                 "         url('a.woff') format('woff'),\n         url('a.woff2') format('woff2');\n" +
                 "    font-weight: 400;\n    font-style: normal;\n}\n", File.ReadAllText(Path.Combine(folder, "a.css")));
-            folder = subset("-i", FreeSans.Replace("Sans", "SansOblique"), "-o", "out/b", "-g", "Hello", "-c", "b.css");
-            Assert.Contains("font-style: italic;", File.ReadAllText(Path.Combine(folder, "b.css")));
+            folder = hello(FreeSans.Replace("Sans", "SansOblique"), "-c", "a.css");
+            Assert.Contains("font-style: italic;", File.ReadAllText(Path.Combine(folder, "a.css")));
         }
 
         [Theory]
+        [InlineData("-ttf", "a.ttf")]
         [InlineData("-woff", "a.woff")]
         [InlineData("-woff2", "a.woff2")]
         [InlineData("-eot", "a.eot")]
         [InlineData("-svg", "a.svg")]
         public void MemoryAndBase64GiveTheSameBytes(string option, string name)
         {
-            string folder = subset("-i", DejaVu, "-o", "out/a", "-g", "Hello", option, "-b64");
+            string folder = hello(DejaVu, option, "-b64");
             byte[] font = output(folder, name);
             Assert.Equal(Convert.ToBase64String(font), File.ReadAllText(Path.Combine(folder, "out", name + ".b64")));
-            folder = subset("-i", DejaVu, "-o", "out/a", "-g", "Hello", option, "-b64", "-mem");
+            folder = hello(DejaVu, option, "-b64", "-mem");
             Assert.Equal(font, output(folder, name));
             Assert.Equal(Convert.ToBase64String(font), File.ReadAllText(Path.Combine(folder, "out", name + ".b64")));
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 
 namespace Subset.Tests
@@ -44,6 +45,17 @@ namespace Subset.Tests
             int exitCode = run(folder, out output, args);
             Xunit.Assert.True(exitCode == 0, output);
             return folder;
+        }
+
+        // subsets input to "Hello" with the options into out/a, and gives the folder
+        public static string hello(string input, params string[] options)
+        {
+            return subset(new string[] { "-i", input, "-o", "out/a", "-g", "Hello" }.Concat(options).ToArray());
+        }
+
+        public static Dictionary<string, byte[]> helloTables(string extension, string input, params string[] options)
+        {
+            return tables(Path.Combine(hello(input, options), "out/a" + extension));
         }
 
         public static int u16(byte[] data, int offset)

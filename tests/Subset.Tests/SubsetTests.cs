@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -12,19 +11,14 @@ namespace Subset.Tests
         [Fact]
         public void TrueTypeIsSubsetToTheCharactersWithItsKernPairsRenumbered()
         {
-            string folder = subset("-i", DejaVu, "-o", "out/a", "-g", "HelloAV");
-            string path = Path.Combine(folder, "out/a.ttf");
+            string path = Path.Combine(subset("-i", DejaVu, "-o", "out/a", "-g", "HelloAV"), "out/a.ttf");
             Dictionary<string, byte[]> font = tables(path);
             Assert.Equal("AHVelo", cmap(font));
             Assert.True(new FileInfo(path).Length * 20 < new FileInfo(DejaVu).Length);
-            foreach (string table in new string[] { "OS/2", "cmap", "glyf", "loca", "head", "hmtx", "GSUB", "GPOS", "GDEF", "kern" })
-            {
-                Assert.Contains(table, font.Keys);
-            }
+            Assert.Empty(new string[] { "OS/2", "cmap", "glyf", "loca", "head", "hmtx", "GSUB", "GPOS", "GDEF", "kern" }.Except(font.Keys));
             byte[] kern = font["kern"];
-            int pairs = u16(kern, 10);
-            Assert.True(pairs > 0);
-            for (int p = 0; p < pairs; p++)
+            Assert.True(u16(kern, 10) > 0);
+            for (int p = 0; p < u16(kern, 10); p++)
             {
                 Assert.True(u16(kern, 18 + 6 * p) < numGlyphs(font) && u16(kern, 20 + 6 * p) < numGlyphs(font));
             }
@@ -44,12 +38,11 @@ namespace Subset.Tests
         }
 
         [Theory]
-        [InlineData("-g")]
-        [InlineData("-raw", "-g")]
-        public void CffFontGivesCffOutput(params string[] args)
+        [InlineData]
+        [InlineData("-raw")]
+        public void CffFontGivesCffOutput(params string[] options)
         {
-            string folder = subset(new string[] { "-i", FreeSans, "-o", "out/b" }.Concat(args).Append("Hello").ToArray());
-            Dictionary<string, byte[]> font = tables(Path.Combine(folder, "out/b.otf"));
+            Dictionary<string, byte[]> font = helloTables(".otf", FreeSans, options);
             Assert.Contains("CFF ", font.Keys);
             Assert.Equal("Helo", cmap(font));
         }
@@ -67,30 +60,18 @@ namespace Subset.Tests
         [Fact]
         public void PruneZeroKeepsGlyphIds()
         {
-            int original = numGlyphs(tables(DejaVu));
-            Assert.Equal(original, numGlyphs(tables(Path.Combine(subset("-i", DejaVu, "-o", "out/a", "-g", "Hello", "-prune", "0"), "out/a.ttf"))));
-            Assert.True(numGlyphs(tables(Path.Combine(subset("-i", DejaVu, "-o", "out/a", "-g", "Hello"), "out/a.ttf"))) < 10);
+            Assert.Equal(numGlyphs(tables(DejaVu)), numGlyphs(helloTables(".ttf", DejaVu, "-prune", "0")));
+            Assert.True(numGlyphs(helloTables(".ttf", DejaVu)) < 10);
         }
 
         [Fact]
         public void KeepFlagsChooseTheTables()
         {
-            Dictionary<string, byte[]> minimum = tables(Path.Combine(subset("-i", DejaVu, "-o", "out/a", "-g", "Hello", "-k", "Minimum"), "out/a.ttf"));
-            Assert.Empty(new string[] { "GSUB", "GPOS", "GDEF", "kern" }.Intersect(minimum.Keys));
-            Dictionary<string, byte[]> kern = tables(Path.Combine(subset("-i", DejaVu, "-o", "out/a", "-g", "Hello", "-k", "Minimum", "-k", "Kern"), "out/a.ttf"));
+            Assert.Empty(new string[] { "GSUB", "GPOS", "GDEF", "kern" }.Intersect(helloTables(".ttf", DejaVu, "-k", "Minimum").Keys));
+            Dictionary<string, byte[]> kern = helloTables(".ttf", DejaVu, "-k", "Minimum", "-k", "Kern");
             Assert.Contains("kern", kern.Keys);
             Assert.DoesNotContain("GSUB", kern.Keys);
-            Dictionary<string, byte[]> all = tables(Path.Combine(subset("-i", DejaVu, "-o", "out/a", "-g", "Hello", "-k", "All"), "out/a.ttf"));
-            Assert.Equal(tables(DejaVu).Keys.OrderBy(t => t), all.Keys.OrderBy(t => t));
-        }
-
-        [Fact]
-        public void Base64AndMemoryWriteTheSameFont()
-        {
-            string folder = subset("-i", DejaVu, "-o", "out/a", "-g", "Hello", "-b64");
-            byte[] font = File.ReadAllBytes(Path.Combine(folder, "out/a.ttf"));
-            Assert.Equal(Convert.ToBase64String(font), File.ReadAllText(Path.Combine(folder, "out/a.ttf.b64")));
-            Assert.Equal(font, File.ReadAllBytes(Path.Combine(subset("-i", DejaVu, "-o", "out/a", "-g", "Hello", "-mem"), "out/a.ttf")));
+            Assert.Equal(tables(DejaVu).Keys.OrderBy(t => t), helloTables(".ttf", DejaVu, "-k", "All").Keys.OrderBy(t => t));
         }
 
         [Fact]
@@ -107,6 +88,21 @@ namespace Subset.Tests
             Assert.Contains("LF_ERROR_FILE_READ", output);
             Assert.NotEqual(0, run(folder, out output, "-i", "text.ttf", "-o", "out/a", "-g", "Hello"));
             Assert.Contains("LF_ERROR_INVALID_FONT", output);
+        }
+
+        [Theory]
+        [InlineData("Inconsistent macStyle and fsSelection bits have been specified!", "-macstyle", "1", "-fsselection", "0")]
+        [InlineData("Inconsistent macStyle and fsSelection bits have been specified!", "-macstyle", "1", "-fsselection", "16")]
+        [InlineData("Invalid fsType.", "-fstype", "1000")]
+        [InlineData("Invalid usWeightClass.", "-usweightclass", "0")]
+        [InlineData("Fit tolerance is outside allowed range.", "-tol", "20")]
+        [InlineData("Error: When using -sfnt_cff either woff, woff2, or eot must be one of the output types.", "-ttf", "-sfnt_cff")]
+        [InlineData("Invalid post table version.", "-post", "4")]
+        public void InvalidOptionsAreRefused(string message, params string[] options)
+        {
+            string output;
+            Assert.NotEqual(0, run(newFolder(), out output, new string[] { "-i", DejaVu, "-o", "out/a", "-g", "Hello" }.Concat(options).ToArray()));
+            Assert.Contains(message, output);
         }
     }
 }
