@@ -298,6 +298,10 @@ namespace MTILibFont
             Encoding encoding;
             try
             {
+                if (codePage == 0)
+                {
+                    return null;
+                }
                 Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
                 encoding = Encoding.GetEncoding(codePage, EncoderFallback.ReplacementFallback, new DecoderReplacementFallback("\uFFFD"));
             }

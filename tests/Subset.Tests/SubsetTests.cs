@@ -98,6 +98,7 @@ namespace Subset.Tests
         [InlineData("Fit tolerance is outside allowed range.", "-tol", "20")]
         [InlineData("Error: When using -sfnt_cff either woff, woff2, or eot must be one of the output types.", "-ttf", "-sfnt_cff")]
         [InlineData("Invalid post table version.", "-post", "4")]
+        [InlineData("LF_ERROR_UNKNOWN_LANGUAGE", "-L", "Klingon")]
         public void InvalidOptionsAreRefused(string message, params string[] options)
         {
             string output;
