@@ -33,7 +33,6 @@ namespace MTILibFont
             LF_ERROR_NO_DATA,
             LF_ERROR_UNKNOWN_LANGUAGE,
             LF_ERROR_SUBSET,
-            LF_ERROR_UNSUPPORTED,
             LF_ERROR_INTERNAL
         }
 
@@ -295,13 +294,13 @@ namespace MTILibFont
                 }
             }
 
+            if (codePage == 0)
+            {
+                return null;
+            }
             Encoding encoding;
             try
             {
-                if (codePage == 0)
-                {
-                    return null;
-                }
                 Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
                 encoding = Encoding.GetEncoding(codePage, EncoderFallback.ReplacementFallback, new DecoderReplacementFallback("\uFFFD"));
             }
@@ -337,15 +336,14 @@ namespace MTILibFont
         }
 
         // the bytes of the font written as type
-        private static LF_ERROR buildFont(LF_FONT lfFont, LF_WRITE_PARAMS wparams, LF_FONT_TYPE type, ref byte[] bytes)
+        private static byte[] buildFont(LF_FONT lfFont, LF_WRITE_PARAMS wparams, LF_FONT_TYPE type)
         {
-            bool cff = (type == LF_FONT_TYPE.OTF) ||
-                ((type != LF_FONT_TYPE.SFNT) && (wparams.forceCFF || (!wparams.forceTTF && isCFF(lfFont.tables))));
             if (type == LF_FONT_TYPE.SVG)
             {
-                bytes = writeSvg(lfFont, wparams);
-                return LF_ERROR.LF_ERROR_OK;
+                return writeSvg(lfFont, wparams);
             }
+            bool cff = (type == LF_FONT_TYPE.OTF) ||
+                ((type != LF_FONT_TYPE.SFNT) && (wparams.forceCFF || (!wparams.forceTTF && isCFF(lfFont.tables))));
             SortedDictionary<string, byte[]> tables = new SortedDictionary<string, byte[]>(lfFont.tables, StringComparer.Ordinal);
             LF_GLYPHS glyphs = ((cff != isCFF(tables)) || (wparams.postTableVersion == 0x00020000)) ? HarfBuzz.readGlyphs(tables) : null;
             if (cff && !isCFF(tables))
@@ -357,24 +355,19 @@ namespace MTILibFont
                 convertToTrueType(tables, glyphs, wparams.quadFitTolerance);
             }
             setPostVersion(tables, wparams.postTableVersion, glyphs);
-            bytes = writeSfnt(tables);
+            byte[] sfnt = writeSfnt(tables);
             switch (type)
             {
-                case LF_FONT_TYPE.WOFF: bytes = writeWoff(lfFont, bytes, wparams); break;
-                case LF_FONT_TYPE.WOFF2: bytes = writeWoff2(lfFont, bytes, wparams); break;
-                case LF_FONT_TYPE.EOT: bytes = writeEot(bytes); break;
+                case LF_FONT_TYPE.WOFF: return writeWoff(lfFont, sfnt, wparams);
+                case LF_FONT_TYPE.WOFF2: return writeWoff2(lfFont, sfnt, wparams);
+                case LF_FONT_TYPE.EOT: return writeEot(sfnt);
             }
-            return LF_ERROR.LF_ERROR_OK;
+            return sfnt;
         }
 
         public LF_ERROR writeFontToFile(IntPtr font, LF_WRITE_PARAMS wparams, string basePath, LF_FONT_TYPE type, bool b64)
         {
-            byte[] bytes = null;
-            LF_ERROR error = buildFont(getFont(font), wparams, type, ref bytes);
-            if (error != LF_ERROR.LF_ERROR_OK)
-            {
-                return error;
-            }
+            byte[] bytes = buildFont(getFont(font), wparams, type);
             try
             {
                 string path = basePath + getExtension(type);
@@ -393,23 +386,18 @@ namespace MTILibFont
 
         public LF_ERROR getMaxFontSize(IntPtr font, LF_FONT_TYPE type, LF_WRITE_PARAMS wparams, ref UInt32 size)
         {
-            byte[] bytes = null;
-            LF_ERROR error = buildFont(getFont(font), wparams, type, ref bytes);
-            if (error == LF_ERROR.LF_ERROR_OK)
-            {
-                size = (UInt32)bytes.Length;
-            }
-            return error;
+            size = (UInt32)buildFont(getFont(font), wparams, type).Length;
+            return LF_ERROR.LF_ERROR_OK;
         }
 
         public LF_ERROR writeFontToMemory(IntPtr font, LF_WRITE_PARAMS wparams, LF_FONT_TYPE type, ref byte[] bytes, bool b64)
         {
-            LF_ERROR error = buildFont(getFont(font), wparams, type, ref bytes);
-            if ((error == LF_ERROR.LF_ERROR_OK) && b64)
+            bytes = buildFont(getFont(font), wparams, type);
+            if (b64)
             {
                 bytes = Encoding.ASCII.GetBytes(Convert.ToBase64String(bytes));
             }
-            return error;
+            return LF_ERROR.LF_ERROR_OK;
         }
 
         // sfnt reading and writing
