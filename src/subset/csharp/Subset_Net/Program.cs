@@ -46,8 +46,6 @@ namespace subset_net
             List<UInt32[]> uvals = new List<UInt32 []>();
             numUnicodes = 0;
 
-            if (uvals == null) return null;
-
             string[] list = ranges.Split(new char[3] { '|', ' ', ','});
 
             foreach (string range in list)
@@ -671,7 +669,7 @@ namespace subset_net
             OTSubset.LF_ERROR error;
             try
             {
-                byte[] rgByte = new byte[1] { (byte)0 };
+                byte[] rgByte = new byte[1] { 0 };
                 UInt32 maxByteSize = 0;
                 error = otSubset.getMaxFontSize(lfFont, type, wparams, ref maxByteSize);
                 if (error == OTSubset.LF_ERROR.LF_ERROR_OK)
@@ -1208,7 +1206,6 @@ namespace subset_net
                     {
                         formatTypes[i] = OTSubset.LF_FONT_TYPE.NOTDEF;
                     }
-                    numFormats = 0;
 
                     if ((outputTypes & OUTPUT_SFNT) != 0)
                     {
