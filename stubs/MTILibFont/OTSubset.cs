@@ -18,7 +18,6 @@ namespace MTILibFont
         public SortedDictionary<string, byte[]> tables = new SortedDictionary<string, byte[]>(StringComparer.Ordinal);
         public byte[] metaData;
         public byte[] privateData;
-        public OTSubset.LF_FONT_TYPE originalType;
     }
 
     public partial class OTSubset
@@ -178,7 +177,6 @@ namespace MTILibFont
             {
                 if (u32(data, 0) == 0x774F4646) // 'wOFF'
                 {
-                    lfFont.originalType = LF_FONT_TYPE.WOFF;
                     tables = new SortedDictionary<string, byte[]>(StringComparer.Ordinal);
                     for (int i = 0; i < u16(data, 12); i++)
                     {
@@ -206,7 +204,6 @@ namespace MTILibFont
                     {
                         return LF_ERROR.LF_ERROR_INVALID_FONT;
                     }
-                    lfFont.originalType = u32(data, 0) == 0x4F54544F ? LF_FONT_TYPE.OTF : LF_FONT_TYPE.SFNT;
                 }
             }
             catch (Exception)
@@ -222,11 +219,6 @@ namespace MTILibFont
                 }
             }
             return LF_ERROR.LF_ERROR_OK;
-        }
-
-        public LF_FONT_TYPE getOriginalType(IntPtr font)
-        {
-            return getFont(font).originalType;
         }
 
         public LF_FONT_SIGNATURE getOriginalFlavor(IntPtr font)

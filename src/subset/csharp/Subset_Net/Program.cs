@@ -476,7 +476,6 @@ namespace subset_net
 
         private static bool resolveOuputTypes(OTSubset otSubset, IntPtr lfFont, OTSubset.LF_WRITE_PARAMS wparams, ref int outputTypes)
         {
-            OTSubset.LF_FONT_TYPE type = otSubset.getOriginalType(lfFont);
             OTSubset.LF_FONT_SIGNATURE flavor = otSubset.getOriginalFlavor(lfFont);
 
             if ((outputTypes & OUTPUT_ALL) != 0)
