@@ -131,19 +131,19 @@ namespace subset_net
                 if (ranges != null)
                 {
                     if (rangeSize == 0) return uvals;
-                    int i, rangeOffset;
+                    int newSize, rangeOffset;
                     if (unicodes != null)
                     {
                         rangeOffset = unicodes.Length;
-                        i = (unicodes.Length + (int)rangeSize);
+                        newSize = (unicodes.Length + (int)rangeSize);
                     }
                     else
                     {
                         rangeOffset = 0;
-                        i = (int)rangeSize;
+                        newSize = (int)rangeSize;
                     }
 
-                    Array.Resize(ref uvals, i);
+                    Array.Resize(ref uvals, newSize);
                     
                     foreach (UInt32[] range in ranges)
                     {
@@ -474,7 +474,7 @@ namespace subset_net
             return true;
         }
 
-        private static bool resolveOuputTypes(OTSubset otSubset, IntPtr lfFont, OTSubset.LF_WRITE_PARAMS wparams, ref int outputTypes)
+        private static bool resolveOutputTypes(OTSubset otSubset, IntPtr lfFont, OTSubset.LF_WRITE_PARAMS wparams, ref int outputTypes)
         {
             OTSubset.LF_FONT_SIGNATURE flavor = otSubset.getOriginalFlavor(lfFont);
 
@@ -724,7 +724,7 @@ namespace subset_net
             return basePath;
         }
 
-        private static bool validateSelectioVsMacStyle(UInt16 macStyle, UInt16 fsSelectionFlags)
+        private static bool validateSelectionVsMacStyle(UInt16 macStyle, UInt16 fsSelectionFlags)
         {
             if ((fsSelectionFlags != 0xFFFF) && (macStyle != 0xFFFF))
             {
@@ -881,7 +881,7 @@ namespace subset_net
             {
                 return -1;
             }
-            if (!validateSelectioVsMacStyle(macStyle, selection))
+            if (!validateSelectionVsMacStyle(macStyle, selection))
             {
                 return -1;
             }
@@ -1084,7 +1084,7 @@ namespace subset_net
                     postTableVersion, unitsPerEm,
                     strSVGFontID);
 
-                if (!resolveOuputTypes(otSubset, lfFont, wparams, ref outputTypes))
+                if (!resolveOutputTypes(otSubset, lfFont, wparams, ref outputTypes))
                 {
                     otSubset.destroyFont(lfFont);
                     usage(otSubset);
